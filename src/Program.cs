@@ -1,0 +1,137 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.IO;
+
+
+namespace TestCmd
+{
+    /// <summary>
+    /// Stands in for another console tool: starts the real executable with the same arguments,
+    /// relays stdin, stdout and stderr, and logs each line with a timestamp.
+    /// </summary>
+    class Program
+    {
+        static string logPath = @"D:\testCmd.log";
+        /// <summary>
+        /// A .txt file beside this exe, if present, holds the real exe path as its whole content.
+        /// Otherwise the target is this exe's name with "_" before ".exe", e.g. tool.exe runs
+        /// tool_.exe.
+        /// </summary>
+        static string GetRealExePath() {
+            string cfg=Process.GetCurrentProcess().MainModule.FileName;
+            cfg=cfg.Replace(".exe", ".txt");
+            if (!File.Exists(cfg)) {
+                return Process.GetCurrentProcess().MainModule.FileName.Replace(".exe", "_.exe");
+            }
+            else {
+                string download = File.ReadAllText(cfg);
+                return download;
+            }
+        }
+        static void WriteLog(string path,string type ,string log) {
+            log = String.Format("[{0}    \t{1}    \t{2}    \t{3}] {4}", Process.GetCurrentProcess().ProcessName, Process.GetCurrentProcess().Id, type, DateTime.Now.ToString("HH:mm:ss"), log);
+            if (!File.Exists(path))
+            {
+                File.Create(path).Close();
+            }
+            FileStream fileStream = null;
+            // Several instances may log at once; FileShare.None makes others fail to open, so each
+            // retries every 100 ms until the file is free.
+            while (true)
+            {
+                try
+                {
+                    fileStream = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.None);
+                    break;
+                }
+                catch (Exception)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+            }
+            StreamWriter sw= new StreamWriter(fileStream);
+            sw.WriteLine(log);
+            sw.Close();
+            fileStream.Close();
+        }
+        static void Main(string[] args)
+        {
+            RunSafe(()=>
+            {
+                // Arguments are joined with spaces and no quoting, so an argument that contains
+                // spaces reaches the real tool split into several.
+                string arg = "";
+                foreach (var item in args)
+                {
+                    arg += item +" ";
+                }
+                WriteLog(logPath,"beg",Process.GetCurrentProcess().MainModule.FileName);
+                WriteLog(logPath, "exe",GetRealExePath());
+                WriteLog(logPath, "arg", arg);
+                var pro=Process.Start(new ProcessStartInfo() { FileName= GetRealExePath(), Arguments = arg,UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true,RedirectStandardInput=true});
+                new System.Threading.Thread(() =>
+                {
+                    RunSafe(() =>
+                    {
+                        while (!pro.HasExited)
+                        {
+                            var text = pro.StandardOutput.ReadLine();
+                            // ReadLine returns null at end of stream, which is not "", so null can
+                            // be echoed and logged as an empty line.
+                            if (text != "")
+                            {
+                                Console.WriteLine(text);
+                                WriteLog(logPath, "out", text);
+                            }
+                        }
+                        // Ends this process once the child exits, so the main loop blocked in
+                        // Console.ReadLine does not keep it alive.
+                        Environment.Exit(0);
+                    });
+                }).Start();
+
+                new System.Threading.Thread(() => {
+                    RunSafe(() => {
+                        while (!pro.HasExited)
+                        {
+                            var text = pro.StandardError.ReadLine();
+                            if (text != "")
+                            {
+                                Console.WriteLine(text);
+                                WriteLog(logPath, "err", text);
+                            }
+                        }
+                        Environment.Exit(0);
+                    });
+                }).Start();
+                // Relays console input line by line until the child exits.
+                while (!pro.HasExited)
+                {
+                    var text = Console.ReadLine();
+                    if (text != null)
+                    {
+                        WriteLog(logPath, "in", text);
+                        pro.StandardInput.WriteLine(text);
+                    }
+                }
+            });
+        }
+
+        /// <summary>
+        /// Exceptions are logged as message and stack trace, then swallowed, so a thread that fails
+        /// just stops.
+        /// </summary>
+        private static void RunSafe(System.Threading.ThreadStart start)
+        {
+            try
+            {
+                start.Invoke();
+            }catch(Exception ex)
+            {
+                WriteLog(logPath, "ex1", ex.Message);
+                WriteLog(logPath, "ex2", ex.StackTrace);
+            }
+        }
+    }
+}
