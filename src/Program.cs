@@ -70,39 +70,43 @@ namespace TestCmd
                 WriteLog(logPath, "exe",GetRealExePath());
                 WriteLog(logPath, "arg", arg);
                 var pro=Process.Start(new ProcessStartInfo() { FileName= GetRealExePath(), Arguments = arg,UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true,RedirectStandardInput=true});
+                // Ends this process once the child exits, so the main loop blocked in
+                // Console.ReadLine does not keep it alive.
+                // The last of the two readers to end does it, with the child's exit code.
+                int open = 2;
+                Action ended = () =>
+                {
+                    if (System.Threading.Interlocked.Decrement(ref open) == 0)
+                    {
+                        pro.WaitForExit();
+                        Environment.Exit(pro.ExitCode);
+                    }
+                };
                 new System.Threading.Thread(() =>
                 {
                     RunSafe(() =>
                     {
-                        while (!pro.HasExited)
+                        var text = pro.StandardOutput.ReadLine();
+                        while (text != null)
                         {
-                            var text = pro.StandardOutput.ReadLine();
-                            // ReadLine returns null at end of stream, which is not "", so null can
-                            // be echoed and logged as an empty line.
-                            if (text != "")
-                            {
-                                Console.WriteLine(text);
-                                WriteLog(logPath, "out", text);
-                            }
+                            Console.WriteLine(text);
+                            WriteLog(logPath, "out", text);
+                            text = pro.StandardOutput.ReadLine();
                         }
-                        // Ends this process once the child exits, so the main loop blocked in
-                        // Console.ReadLine does not keep it alive.
-                        Environment.Exit(0);
+                        ended();
                     });
                 }).Start();
 
                 new System.Threading.Thread(() => {
                     RunSafe(() => {
-                        while (!pro.HasExited)
+                        var text = pro.StandardError.ReadLine();
+                        while (text != null)
                         {
-                            var text = pro.StandardError.ReadLine();
-                            if (text != "")
-                            {
-                                Console.WriteLine(text);
-                                WriteLog(logPath, "err", text);
-                            }
+                            Console.Error.WriteLine(text);
+                            WriteLog(logPath, "err", text);
+                            text = pro.StandardError.ReadLine();
                         }
-                        Environment.Exit(0);
+                        ended();
                     });
                 }).Start();
                 // Relays console input line by line until the child exits.

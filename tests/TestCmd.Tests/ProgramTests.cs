@@ -76,5 +76,17 @@ namespace TestCmd.Tests
             Assert.Matches(Line("ex1", ".*" + Regex.Escape(Path.Combine(Bin, "notool_.exe")) + ".*"), run.Log);
             Assert.Matches(Line("ex2", " +at .*"), run.Log);
         }
+
+        [Fact]
+        public void RelaysAllOutputAndTheExitCode()
+        {
+            var run = Run("relay", "echo one; echo; echo last; echo oops >&2; exit 3", true, "");
+            Assert.Equal("one\n\nlast\n", run.Out);
+            Assert.Equal("oops\n", run.Err);
+            Assert.Equal(3, run.Code);
+            Assert.Matches(Line("out", "one") + "\n" + Line("out", "") + "\n" + Line("out", "last"), run.Log);
+            Assert.Matches(Line("err", "oops"), run.Log);
+            Assert.DoesNotMatch(Line("err", ""), run.Log);
+        }
     }
 }
