@@ -109,7 +109,8 @@ namespace TestCmd
                         ended();
                     });
                 }).Start();
-                // Relays console input line by line until the child exits.
+                // Relays console input line by line until the child exits; at the end of input,
+                // closes the child's stdin so that it sees the end too.
                 while (!pro.HasExited)
                 {
                     var text = Console.ReadLine();
@@ -117,6 +118,11 @@ namespace TestCmd
                     {
                         WriteLog(logPath, "in", text);
                         pro.StandardInput.WriteLine(text);
+                    }
+                    else
+                    {
+                        pro.StandardInput.Close();
+                        break;
                     }
                 }
             });

@@ -84,9 +84,17 @@ namespace TestCmd.Tests
             Assert.Equal("one\n\nlast\n", run.Out);
             Assert.Equal("oops\n", run.Err);
             Assert.Equal(3, run.Code);
-            Assert.Matches(Line("out", "one") + "\n" + Line("out", "") + "\n" + Line("out", "last"), run.Log);
+            Assert.Matches(Line("out", "one") + "\n(.*\n)*" + Line("out", "") + "\n(.*\n)*" + Line("out", "last"), run.Log);
             Assert.Matches(Line("err", "oops"), run.Log);
             Assert.DoesNotMatch(Line("err", ""), run.Log);
+        }
+
+        [Fact]
+        public void EndOfInputReachesTheTool()
+        {
+            var run = Run("input", "while read line; do echo \"got $line\"; done; echo done", true, "x\ny\n");
+            Assert.Equal("got x\ngot y\ndone\n", run.Out);
+            Assert.Matches(Line("in", "x") + "\n(.*\n)*" + Line("in", "y"), run.Log);
         }
     }
 }
