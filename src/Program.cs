@@ -59,8 +59,6 @@ namespace TestCmd
         {
             RunSafe(()=>
             {
-                // Arguments are joined with spaces and no quoting, so an argument that contains
-                // spaces reaches the real tool split into several.
                 string arg = "";
                 foreach (var item in args)
                 {
@@ -69,7 +67,7 @@ namespace TestCmd
                 WriteLog(logPath,"beg",Process.GetCurrentProcess().MainModule.FileName);
                 WriteLog(logPath, "exe",GetRealExePath());
                 WriteLog(logPath, "arg", arg);
-                var pro=Process.Start(new ProcessStartInfo() { FileName= GetRealExePath(), Arguments = arg,UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true,RedirectStandardInput=true});
+                var pro=Process.Start(new ProcessStartInfo(GetRealExePath(), args) { UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true,RedirectStandardInput=true});
                 // Ends this process once the child exits, so the main loop blocked in
                 // Console.ReadLine does not keep it alive.
                 // The last of the two readers to end does it, with the child's exit code.

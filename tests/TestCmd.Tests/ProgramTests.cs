@@ -96,5 +96,12 @@ namespace TestCmd.Tests
             Assert.Equal("got x\ngot y\ndone\n", run.Out);
             Assert.Matches(Line("in", "x") + "\n(.*\n)*" + Line("in", "y"), run.Log);
         }
+
+        [Fact]
+        public void ArgumentsReachTheToolWhole()
+        {
+            var run = Run("args", "for a in \"$@\"; do echo \"[$a]\"; done", true, "", "a b", "c");
+            Assert.Equal("[a b]\n[c]\n", run.Out);
+        }
     }
 }
