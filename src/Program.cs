@@ -107,8 +107,8 @@ namespace TestCmd
                         ended();
                     });
                 }).Start();
-                // Relays console input line by line until the child exits; at the end of input,
-                // closes the child's stdin so that it sees the end too.
+                // Relays console input line by line until the child exits.
+                // At the end of input, closes the child's stdin so that it sees the end too.
                 while (!pro.HasExited)
                 {
                     var text = Console.ReadLine();

@@ -14,10 +14,10 @@ namespace TestCmd.Tests
 
         /// <summary>
         /// Copies the apphost as NAME.exe beside TestCmd.dll, writes the real tool's stand-in (NAME_.exe,
-        /// or a script in the working folder named by NAME.txt), runs NAME.exe in a fresh folder and
-        /// returns its stdout, stderr, exit code, the log, that folder and its process id.
+        /// or NAME.sh named by NAME.txt), runs NAME.exe in a fresh folder and returns its stdout,
+        /// stderr, exit code, the log and its process id.
         /// </summary>
-        static (string Out, string Err, int Code, string Log, string Dir, int Id) Run(string name, string script, bool byTxt, string input, params string[] args)
+        static (string Out, string Err, int Code, string Log, int Id) Run(string name, string script, bool byTxt, string input, params string[] args)
         {
             string dir = Directory.CreateTempSubdirectory().FullName;
             string exe = Path.Combine(Bin, name + ".exe");
@@ -26,7 +26,7 @@ namespace TestCmd.Tests
             File.Delete(Path.Combine(Bin, name + "_.exe"));
             if (script != null)
             {
-                string tool = byTxt ? Path.Combine(dir, "tool.sh") : Path.Combine(Bin, name + "_.exe");
+                string tool = Path.Combine(Bin, name + (byTxt ? ".sh" : "_.exe"));
                 File.WriteAllText(tool, "#!/bin/sh\n" + script + "\n");
                 File.SetUnixFileMode(tool, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
                 if (byTxt)
@@ -40,8 +40,7 @@ namespace TestCmd.Tests
             pro.StandardInput.Write(input);
             pro.StandardInput.Close();
             Assert.True(pro.WaitForExit(10000), "the wrapper did not end");
-            string log = Path.Combine(dir, @"D:\testCmd.log");
-            return (output.Result, error.Result, pro.ExitCode, File.Exists(log) ? File.ReadAllText(log) : "", dir, pro.Id);
+            return (output.Result, error.Result, pro.ExitCode, File.ReadAllText(Path.Combine(dir, @"D:\testCmd.log")), pro.Id);
         }
 
         /// <summary>A pattern for one whole log line of the given kind whose text matches the pattern.</summary>
@@ -65,7 +64,7 @@ namespace TestCmd.Tests
         public void TxtNamesTheTool()
         {
             var run = Run("bytxt", "exit 0", true, "");
-            Assert.Matches(Line("exe", Regex.Escape(Path.Combine(run.Dir, "tool.sh"))), run.Log);
+            Assert.Matches(Line("exe", Regex.Escape(Path.Combine(Bin, "bytxt.sh"))), run.Log);
         }
 
         [Fact]
