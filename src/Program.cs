@@ -26,6 +26,7 @@ namespace TestCmd
             }
             else {
                 string download = File.ReadAllText(cfg);
+                download = download.TrimEnd('\r', '\n');
                 return download;
             }
         }
@@ -45,7 +46,7 @@ namespace TestCmd
                     fileStream = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.None);
                     break;
                 }
-                catch (Exception)
+                catch (IOException)
                 {
                     System.Threading.Thread.Sleep(100);
                 }
@@ -129,6 +130,7 @@ namespace TestCmd
         /// <summary>
         /// Exceptions are logged as message and stack trace, then swallowed, so a thread that fails
         /// just stops.
+        /// The exit code becomes 1, unless the child's exit code is passed on.
         /// </summary>
         private static void RunSafe(System.Threading.ThreadStart start)
         {
@@ -139,6 +141,7 @@ namespace TestCmd
             {
                 WriteLog(logPath, "ex1", ex.Message);
                 WriteLog(logPath, "ex2", ex.StackTrace);
+                Environment.ExitCode = 1;
             }
         }
     }

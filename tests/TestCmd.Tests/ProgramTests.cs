@@ -14,8 +14,8 @@ namespace TestCmd.Tests
 
         /// <summary>
         /// Copies the apphost as NAME.exe beside TestCmd.dll, writes the real tool's stand-in (NAME_.exe,
-        /// or NAME.sh named by NAME.txt), runs NAME.exe in a fresh folder and returns its stdout,
-        /// stderr, exit code, the log and its process id.
+        /// or NAME.sh named by NAME.txt, which ends with a newline), runs NAME.exe in a fresh folder and
+        /// returns its stdout, stderr, exit code, the log and its process id.
         /// </summary>
         static (string Out, string Err, int Code, string Log, int Id) Run(string name, string script, bool byTxt, string input, params string[] args)
         {
@@ -31,7 +31,7 @@ namespace TestCmd.Tests
                 File.SetUnixFileMode(tool, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
                 if (byTxt)
                 {
-                    File.WriteAllText(Path.Combine(Bin, name + ".txt"), tool);
+                    File.WriteAllText(Path.Combine(Bin, name + ".txt"), tool + "\n");
                 }
             }
             var info = new ProcessStartInfo(exe, args) { WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
@@ -63,7 +63,8 @@ namespace TestCmd.Tests
         [Fact]
         public void TxtNamesTheTool()
         {
-            var run = Run("bytxt", "exit 0", true, "");
+            var run = Run("bytxt", "echo ran", true, "");
+            Assert.Equal("ran\n", run.Out);
             Assert.Matches(Line("exe", Regex.Escape(Path.Combine(Bin, "bytxt.sh"))), run.Log);
         }
 
@@ -72,6 +73,7 @@ namespace TestCmd.Tests
         {
             var run = Run("notool", null, false, "");
             Assert.Equal("", run.Out + run.Err);
+            Assert.Equal(1, run.Code);
             Assert.Matches(Line("ex1", ".*" + Regex.Escape(Path.Combine(Bin, "notool_.exe")) + ".*"), run.Log);
             Assert.Matches(Line("ex2", " +at .*"), run.Log);
         }
