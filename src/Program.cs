@@ -25,9 +25,9 @@ namespace TestCmd
                 return Process.GetCurrentProcess().MainModule.FileName.Replace(".exe", "_.exe");
             }
             else {
-                string download = File.ReadAllText(cfg);
-                download = download.TrimEnd('\r', '\n');
-                return download;
+                string realExePath = File.ReadAllText(cfg);
+                realExePath = realExePath.TrimEnd('\r', '\n');
+                return realExePath;
             }
         }
         static void WriteLog(string path,string type ,string log) {
